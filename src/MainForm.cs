@@ -20,9 +20,9 @@ namespace ShopTownInstaller
         // light palette
         static readonly Color BgColor = Color.FromArgb(219, 238, 251);
         static readonly Color BorderColor = Color.FromArgb(125, 176, 214);
-        static readonly Color TrackColor = Color.FromArgb(188, 219, 242);
-        static readonly Color AccentA = Color.FromArgb(250, 204, 21);   // bright yellow, readable dark text
-        static readonly Color AccentB = Color.FromArgb(253, 224, 71);
+        internal static readonly Color TrackColor = Color.FromArgb(188, 219, 242);
+        internal static readonly Color AccentA = Color.FromArgb(250, 204, 21);   // bright yellow, readable dark text
+        internal static readonly Color AccentB = Color.FromArgb(253, 224, 71);
         static readonly Color AccentText = Color.FromArgb(146, 94, 4);  // dark amber accent on light
         static readonly Color TextBright = Color.FromArgb(20, 36, 56);
         static readonly Color TextDim = Color.FromArgb(62, 92, 122);

@@ -9,10 +9,6 @@ namespace ShopTownInstaller
     // the track while the length of the work is unknown.
     internal class ProgressStrip : Control
     {
-        static readonly Color TrackColor = Color.FromArgb(188, 219, 242);
-        static readonly Color AccentA = Color.FromArgb(250, 204, 21);
-        static readonly Color AccentB = Color.FromArgb(253, 224, 71);
-
         double value;
         bool indeterminate;
         int sweep; // right edge of the sweeping segment, in pixels
@@ -42,12 +38,12 @@ namespace ShopTownInstaller
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            using (var track = new SolidBrush(TrackColor)) e.Graphics.FillRectangle(track, ClientRectangle);
+            using (var track = new SolidBrush(MainForm.TrackColor)) e.Graphics.FillRectangle(track, ClientRectangle);
             var fill = indeterminate
                 ? new Rectangle(sweep - Width / 4, 0, Width / 4, Height)
                 : new Rectangle(0, 0, (int)(Width * Math.Max(0, Math.Min(1, value))), Height);
             if (fill.Width <= 0 || fill.Height <= 0) return;
-            using (var brush = new LinearGradientBrush(fill, AccentA, AccentB, LinearGradientMode.Horizontal)) e.Graphics.FillRectangle(brush, fill);
+            using (var brush = new LinearGradientBrush(fill, MainForm.AccentA, MainForm.AccentB, LinearGradientMode.Horizontal)) e.Graphics.FillRectangle(brush, fill);
         }
 
         protected override void Dispose(bool disposing)
